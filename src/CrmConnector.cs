@@ -1,0 +1,878 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Xml;
+using System.Collections;
+using System.Globalization;
+using BusinessConnector.Interface;
+
+namespace BusinessConnector
+{
+    public sealed class CrmConnector : IConnector
+    {
+        private CrmService    _crmService       = null;
+        private MetadataService _metadataService = null;
+        private Hashtable       _metadata        = new Hashtable();
+        private WhoAmIResponse  _user            = null;
+        private ArrayList       _columnsToRetrieve = null;
+
+        private bool            _isInitialized   = false;
+
+        #region IConnector Members
+        public void Initialize(string url)
+        {
+            string crmUrl = string.Empty;
+
+            if (url.StartsWith("http://", true, CultureInfo.InvariantCulture) || url.StartsWith("https://", true, CultureInfo.InvariantCulture))
+            {
+                crmUrl = url;
+            }
+            else
+            {
+                crmUrl = "http://" + url;
+            }
+
+            this._crmService                    = new CrmService();
+            this._crmService.Url                = crmUrl + @"/mscrmservices/2006/crmservice.asmx";
+            this._crmService.Credentials        = CredentialCache.DefaultCredentials;
+
+            WhoAmIRequest request               = new WhoAmIRequest();
+
+            // WhoAmI is used as a connection test under the current Windows credentials; a failure
+            // throws here and leaves the connector uninitialized.
+            this._user                          = (WhoAmIResponse)this._crmService.Execute(request);
+
+            if (this._user != null)
+                this._isInitialized             = true;
+
+            if (this._isInitialized)
+            {
+                this._metadataService           = new MetadataService();
+                this._metadataService.Url       = crmUrl + @"/mscrmservices/2006/metadataservice.asmx";
+                // Sharing the authenticated connection avoids re-authenticating on each metadata
+                // call, which is frequent because picklist and lookup handling query metadata per
+                // attribute.
+                this._metadataService.UnsafeAuthenticatedConnectionSharing
+                                                = true;
+                _metadataService.Credentials    = CredentialCache.DefaultCredentials;
+
+                // Only entity-level metadata is cached; attribute and relationship metadata are
+                // fetched on demand elsewhere.
+                Metadata metadata               = this._metadataService.RetrieveMetadata(MetadataFlags.EntitiesOnly);
+
+                for (int i = 0; i < metadata.Entities.Length; i++)
+                {
+                    EntityMetadata emd          = metadata.Entities[i];
+
+                    // Keyed by entity logical name; Hashtable.Add throws on a duplicate name.
+                    this._metadata.Add(emd.Name,emd);
+                }
+            }
+
+        }
+
+        public GenericBusinessEntityCollection RetrieveAllEntities(string entityName, string retrieveXml, bool retrieveDistinct, int count)
+        {
+            RetrieveMultipleRequest request     = new RetrieveMultipleRequest();
+
+            QueryExpression qe                  = this.ConvertQueryXmlToQE(retrieveXml);
+            qe.Distinct                         = retrieveDistinct;
+
+            // A count of zero means no paging, returning all rows; any other count returns only
+            // the first page of that size.
+            if (count != 0)
+            {
+                PagingInfo pageInfo             = new PagingInfo();
+                pageInfo.Count                  = count;
+                pageInfo.PageNumber             = 1;
+                qe.PageInfo                     = pageInfo;
+            }
+
+            request.Query                       = qe;
+            request.ReturnDynamicEntities       = true;
+
+            RetrieveMultipleResponse response   = (RetrieveMultipleResponse)this._crmService.Execute(request);
+
+            return this.ConvertResultSetToGenericBusinessEntityCollection(response.BusinessEntityCollection);
+        }
+
+        public ArrayList RetrieveRelatedEntityList(string entityName)
+        {
+            return null;
+        }
+
+        public GenericBusinessEntity RetrieveRelatedEntityDetails(string parentEntityName, string childEntityName, string parentEntityId, string parentAttribute, string childAttribute, ArrayList columnDetails)
+        {
+            ColumnSet cols                              = new ColumnSet();
+            cols.Attributes                             = (string[])columnDetails.ToArray(typeof(System.String));
+
+            ConditionExpression condition               = new ConditionExpression();
+            // The condition is applied inside the link on the parent entity, so it filters by the
+            // parent's primary key; the parent entity must be among the entities loaded in
+            // Initialize.
+            condition.AttributeName                     = ((EntityMetadata)this._metadata[parentEntityName]).PrimaryKey;
+            condition.Values                            = new object[]{parentEntityId};
+
+            LinkEntity linkTo                           = new LinkEntity();
+            linkTo.LinkToEntityName                     = parentEntityName;
+            linkTo.LinkFromAttributeName                = childAttribute;
+            linkTo.LinkToAttributeName                  = parentAttribute;
+            linkTo.LinkCriteria                         = new FilterExpression();
+            linkTo.LinkCriteria.FilterOperator          = LogicalOperator.And;
+            linkTo.LinkCriteria.Conditions              = new ConditionExpression[]{condition};
+            
+            QueryExpression qe                          = new QueryExpression();
+            qe.EntityName                               = childEntityName;
+            qe.ColumnSet                                = cols;
+            qe.LinkEntities                             = new LinkEntity[]{linkTo};
+
+            RetrieveMultipleRequest request             = new RetrieveMultipleRequest();
+           
+            request.Query                               = qe;
+            request.ReturnDynamicEntities               = true;
+
+            RetrieveMultipleResponse response           = (RetrieveMultipleResponse)this._crmService.Execute(request);
+
+            // Takes the first matching child record only; when no row matches, indexing the empty
+            // array throws.
+            return ConvertResultSetToGenericBusinessEntity(response.BusinessEntityCollection.BusinessEntities[0]);
+        }
+
+        public GenericBusinessEntity RetrieveEntityDetails(string entityName, string entityId, ArrayList columnDetails)
+        {
+            ColumnSet columns                           = new ColumnSet();
+            columns.Attributes                          = new String[columnDetails.Count];
+
+            for (int i = 0;i < columnDetails.Count; i++)
+            {
+                columns.Attributes[i]                   = (string)columnDetails[i];
+            }
+            
+            TargetRetrieveDynamic target                = new TargetRetrieveDynamic();
+            target.EntityId                             = new Guid(entityId);
+            target.EntityName                           = entityName;
+
+            RetrieveRequest retrieveRequest             = new RetrieveRequest();
+            retrieveRequest.ReturnDynamicEntities       = true;
+            retrieveRequest.ColumnSet                   = columns;
+            retrieveRequest.Target                      = target;
+
+            RetrieveResponse rResponse                  = (RetrieveResponse)this._crmService.Execute(retrieveRequest);
+            if (rResponse.BusinessEntity == null) return null;
+
+            return this.ConvertResultSetToGenericBusinessEntity(rResponse.BusinessEntity);
+        }
+  
+        public ArrayList RetrievePicklistOptions(string entityName, string attribute)
+        {
+            ArrayList result                  = null;
+            AttributeMetadata attributeMD     = this._metadataService.RetrieveAttributeMetadata(entityName, attribute);
+            // Attribute types other than state, status and picklist yield null rather than an
+            // empty list.
+            switch (attributeMD.Type)
+            {
+                case AttributeType.State:
+                    StateAttributeMetadata state = (StateAttributeMetadata)attributeMD;
+
+                    result = new ArrayList();
+                    foreach (StateOption option in state.Options)
+                    {
+                        PicklistType optType = new PicklistType();
+                        optType.Name = option.Description;
+                        optType.Value = option.OptionValue.ToString();
+                        result.Add(optType);
+                    }
+                    break;
+                case AttributeType.Status:
+                    StatusAttributeMetadata status = (StatusAttributeMetadata)attributeMD;
+
+                    result = new ArrayList();
+                    foreach (StatusOption option in status.Options)
+                    {
+                        PicklistType optType = new PicklistType();
+                        optType.Name = option.Description;
+                        optType.Value = option.OptionValue.ToString();
+                        result.Add(optType);
+                    }
+                    break;
+                case AttributeType.Picklist:
+                    PicklistAttributeMetadata picklist = (PicklistAttributeMetadata)attributeMD;
+
+                    result = new ArrayList();
+                    foreach (Option option in picklist.Options)
+                    {
+                        PicklistType optType = new PicklistType();
+                        optType.Name = option.Description;
+                        optType.Value = option.OptionValue.ToString();
+                        result.Add(optType);
+                    }
+                    break;
+
+            }
+            return result; 
+        }
+
+        public string CreateEntity(GenericBusinessEntity genericBusinessEntity,string entityName)
+        {
+            DynamicEntity newEntity                         = new DynamicEntity();
+            ArrayList        rgProperties                   = new ArrayList();
+
+            newEntity.Name                                  = entityName;
+            
+            foreach (GenericBusinessAttribute attr in genericBusinessEntity.collection)
+            {
+                // Every attribute that is neither lookup nor picklist is sent as a string
+                // property, so numeric, date and boolean values rely on their ToString form; a
+                // null Value throws here.
+                if (attr.Type != BusinessAttributeDataType.Lookup && attr.Type!=BusinessAttributeDataType.Picklist)
+                {
+                    StringProperty nameProperty              = new StringProperty();
+                    nameProperty.Name                        = attr.Attribute;
+                    nameProperty.Value                       = attr.Value.ToString();
+                
+                    rgProperties.Add(nameProperty);
+                }
+                else
+                {
+                    if (attr.Type == BusinessAttributeDataType.Picklist)
+                    {
+                        PicklistProperty picklistProperty          = new PicklistProperty();
+                        picklistProperty.Name                      = attr.Attribute;
+                        picklistProperty.Value                     = new Picklist();
+                        picklistProperty.Value.Value               = Convert.ToInt32(((PicklistType)attr.Value).Value);
+                        rgProperties.Add(picklistProperty);                        
+                    }
+                    if (attr.Type == BusinessAttributeDataType.Lookup)
+                    {
+                        LookupProperty lookUpProperty              = new LookupProperty();
+                        lookUpProperty.Name                        = attr.Attribute;
+                        lookUpProperty.Value                       = new Lookup();
+                        EntityMetadata emd                         = this._metadataService.RetrieveEntityMetadata(entityName, EntityFlags.IncludeRelationships);
+                        uint i                                        = 0;
+
+                        // Scans the entity's outgoing relationships for one whose referencing
+                        // attribute matches this attribute, to learn which entity type the lookup
+                        // points to; the metadata is fetched again for every lookup attribute.
+                        while(i<emd.ReferencesFrom.Length && lookUpProperty.Name!=emd.ReferencesFrom[i].ReferencingAttribute)
+                            i++;
+                        // No matching relationship means the attribute is not a lookup on this
+                        // entity, so the create fails before any request is sent.
+                        if (i == emd.ReferencesFrom.Length)
+                            throw new Exception(String.Format("Attribute {0} of Entity {1} not a lookup field",lookUpProperty.Name,entityName));
+                        lookUpProperty.Value.type                  = emd.ReferencesFrom[i].ReferencedEntity;
+                        lookUpProperty.Value.Value                 = new Guid(((LookupType)attr.Value).Value.ToString());
+                        rgProperties.Add(lookUpProperty);
+                    }
+                }
+            }
+            
+            newEntity.Properties                                = (Property[])rgProperties.ToArray(typeof(Property));
+
+            TargetCreateDynamic target                          = new TargetCreateDynamic();
+            target.Entity                                       = newEntity;
+   
+            CreateRequest create                                = new CreateRequest();
+            create.Target                                       = target;
+            
+            CreateResponse response                             = (CreateResponse)this._crmService.Execute(create);
+            
+            return response.id.ToString();
+        }
+
+        public void UpdateEntity(GenericBusinessEntity genericBusinessEntity, string entityName)
+        {
+            DynamicEntity entity                        = new DynamicEntity();
+            entity.Name                                 = entityName;
+
+            ArrayList rgProperties                      = new ArrayList();
+
+            foreach (GenericBusinessAttribute attr in genericBusinessEntity.collection)
+            {
+                if (attr.Type != BusinessAttributeDataType.Lookup && attr.Type!=BusinessAttributeDataType.Picklist)
+                {
+                    StringProperty nameProperty              = new StringProperty();
+                    nameProperty.Name                        = attr.Attribute;
+                    nameProperty.Value                       = attr.Value.ToString();
+                
+                    rgProperties.Add(nameProperty);
+                }
+                else
+                {
+                    if (attr.Type == BusinessAttributeDataType.Picklist)
+                    {
+                        PicklistProperty picklistProperty          = new PicklistProperty();
+                        picklistProperty.Name                      = attr.Attribute;
+                        picklistProperty.Value                     = new Picklist();
+                        picklistProperty.Value.Value               = Convert.ToInt32(((PicklistType)attr.Value).Value);
+                        rgProperties.Add(picklistProperty);                        
+                    }
+                    if (attr.Type == BusinessAttributeDataType.Lookup)
+                    {
+                        LookupProperty lookUpProperty              = new LookupProperty();
+                        lookUpProperty.Name                        = attr.Attribute;
+                        lookUpProperty.Value                       = new Lookup();
+                        EntityMetadata emd                         = this._metadataService.RetrieveEntityMetadata(entityName, EntityFlags.IncludeRelationships);
+                        uint i                                        = 0;
+
+                        // Same lookup-target resolution as in CreateEntity; a non-lookup attribute
+                        // aborts the update.
+                        while(i<emd.ReferencesFrom.Length && lookUpProperty.Name!=emd.ReferencesFrom[i].ReferencingAttribute)
+                            i++;
+                        if (i == emd.ReferencesFrom.Length)
+                            throw new Exception(String.Format("Attribute {0} of Entity {1} not a lookup field",lookUpProperty.Name,entityName));
+                        lookUpProperty.Value.type                  = emd.ReferencesFrom[i].ReferencedEntity;
+                        lookUpProperty.Value.Value                 = new Guid(((LookupType)attr.Value).Value.ToString());
+                        rgProperties.Add(lookUpProperty);
+                    }
+                }
+            }
+
+            // The key property carries the record Id, which tells the service which record to
+            // update; genericBusinessEntity.Id must parse as a Guid.
+            KeyProperty keyProperty                         = new KeyProperty();
+            keyProperty.Name                                = ((EntityMetadata)this._metadata[entityName]).PrimaryKey;
+            keyProperty.Value                               = new Key();
+            keyProperty.Value.Value                         = new Guid(genericBusinessEntity.Id);
+
+            rgProperties.Add(keyProperty);
+
+            entity.Properties                               = (Property[])rgProperties.ToArray(typeof(Property));
+
+            TargetUpdateDynamic target                      = new TargetUpdateDynamic();
+            target.Entity                                   = entity;
+   
+            UpdateRequest update                            = new UpdateRequest();
+            update.Target                                   = target;
+
+            this._crmService.Execute(update);
+        }
+
+        public void DeleteEntity(string entityId)
+        {
+            throw new Exception("Method is unimplemented");
+        }
+
+        public void AttachDocument(string entityName, string entityId, string documentPath)
+        {
+            throw new Exception("Method is unimplemented");
+        }
+
+        public void Dispose()
+        {
+            // The services exist only after a successful Initialize, so disposing before that does
+            // nothing.
+            if (this._isInitialized)
+            {
+                this._crmService.Dispose();
+                this._metadataService.Dispose();
+            }
+        }
+
+        public object CallMethod(object ClassName, object method, object parameters)
+        {
+            // Only "createnote" is recognised, case-insensitively; any other method name returns
+            // null.
+            if (method.ToString().ToLower() == "createnote")
+            {
+                TargetCreateAnnotation target               = new TargetCreateAnnotation();
+                Annotation anno                             = (Annotation)parameters;
+
+                CrmBoolean optType                          = new CrmBoolean();
+                optType.Value                               = false;
+
+                Lookup looObj                               = new Lookup();
+                // The lookup type is the entity's numeric object type code as text, while
+                // objecttypecode below takes the entity's name.
+                looObj.type                                 = ((EntityMetadata)this._metadata[anno.EntityName]).ObjectTypeCode.ToString();
+                looObj.Value                                = new System.Guid(anno.EntityId);
+
+                EntityNameReference refObj                  = new EntityNameReference();
+                refObj.Value                                = ((EntityMetadata)this._metadata[anno.EntityName]).Name;
+
+                target.Annotation                           = new annotation();
+                target.Annotation.objectid                  = looObj;
+                target.Annotation.isdocument                = optType;
+                target.Annotation.objecttypecode            = refObj;
+                target.Annotation.notetext                  = anno.NoteText;
+
+                // Subject is set only when non-empty, so an empty subject is left out of the
+                // request.
+                if (anno.Subject != null && anno.Subject != string.Empty)
+                {
+                    target.Annotation.subject               = anno.Subject;
+                }
+
+                CreateRequest create                        = new CreateRequest();
+                create.Target                               = target;
+                CreateResponse response                     = (CreateResponse)this._crmService.Execute(create);
+                return response.id; 
+            }
+ 
+            return null;
+        }
+
+        #endregion
+
+        #region Non Interface Methods
+
+        private GenericBusinessEntityCollection ConvertResultSetToGenericBusinessEntityCollection(BusinessEntityCollection bec)
+        {
+            GenericBusinessEntityCollection myColl                  = new GenericBusinessEntityCollection();
+            foreach (BusinessEntity be in bec.BusinessEntities)
+            {
+                GenericBusinessEntity genericBE                     = this.ConvertResultSetToGenericBusinessEntity(be);
+                myColl.Add(genericBE);
+            }
+       
+            return myColl;
+        }
+
+        private GenericBusinessEntity ConvertResultSetToGenericBusinessEntity(BusinessEntity be)
+        {
+            GenericBusinessEntity genericBe                         = new GenericBusinessEntity();
+
+            DynamicEntity de                                        = (DynamicEntity)be;
+            GenericBusinessAttributeCollection attrColl             = new GenericBusinessAttributeCollection();
+            String entityId                                         = String.Empty; 
+
+            foreach (Property p in de.Properties)
+            {
+                GenericBusinessAttribute gba                        = null;
+
+                Type t                                              = p.GetType();
+                // Dispatches on the runtime property type name; a property type not listed here
+                // aborts conversion of the whole record.
+                switch (t.Name)
+                {
+                    case "StringProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((StringProperty)p).Value);
+                        break;
+                    case "CrmBooleanProperty":
+                        bool val                                    = ((CrmBooleanProperty)p).Value.Value;
+                        PicklistType obj                            = new PicklistType();
+                        obj.Name                                    = ((CrmBooleanProperty)p).Value.name;
+                        obj.Value                                   = Convert.ToString(val);
+
+                        gba                                         = new GenericBusinessAttribute(p.Name, obj);
+                        break;
+                    case "CrmDateTimeProperty":
+                        string datetime    ;
+                        DateTime dateResult;
+                        // A missing date value becomes an empty string, which DateTime.Parse
+                        // rejects.
+                        if (((CrmDateTimeProperty)p).Value == null)
+                        {
+                            datetime                                    = "";
+                        }
+                        else
+                        {
+                            datetime   = ((CrmDateTimeProperty)p).Value.Value;
+                        }
+                        // The service's date text is parsed as invariant culture and converted to
+                        // UTC, so callers always receive UTC times.
+                        dateResult = DateTime.Parse(datetime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+
+                        gba                                         = new GenericBusinessAttribute(p.Name,dateResult);
+                        break;
+                    case "CrmDecimalProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, Convert.ToDouble(((CrmDecimalProperty)p).Value.Value));
+                        break;
+                    case "CrmFloatProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, (double)((CrmFloatProperty)p).Value.Value);
+                        break;
+                    case "CrmMoneyProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, Convert.ToDouble(((CrmMoneyProperty)p).Value.Value));
+                        break;
+                    case "CrmNumberProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((CrmNumberProperty)p).Value.Value);
+                        break;
+                    case "KeyProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((KeyProperty)p).Value.Value); 
+                        // The record Id is taken from the key property; if the primary key was not
+                        // among the returned columns the entity Id stays empty.
+                        entityId                                    = ((KeyProperty)p).Value.Value.ToString();
+                        break;
+                    case "StateProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((StateProperty)p).Value);
+                        break;
+                    case "UniqueIdentifierProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((UniqueIdentifierProperty)p).Value.Value);
+                        break;
+                    case "OwnerProperty":
+                        LookupType ltype                            = new LookupType();
+                        ltype.Value                                 = ((OwnerProperty)p).Value.Value.ToString();
+                        ltype.Name                                  = ((OwnerProperty)p).Value.name;
+
+                        gba                                         = new GenericBusinessAttribute(p.Name, ltype);
+                        break;
+                    case "EntityNameReferenceProperty":
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((EntityNameReferenceProperty)p).Value.Value);
+                        break;
+                    case "PicklistProperty":
+                        int val1                                    = ((PicklistProperty)p).Value.Value;
+                        PicklistType picklist                       = new PicklistType();
+                        picklist.Name                               = ((PicklistProperty)p).Value.name;
+                        picklist.Value                              = val1.ToString();
+                        picklist.Options                            = new ArrayList();
+
+                        // Every picklist value triggers a metadata call to attach the full option
+                        // list, so large result sets make one extra request per picklist cell.
+                        PicklistAttributeMetadata picklistAttrMd    = (PicklistAttributeMetadata)this._metadataService.RetrieveAttributeMetadata(de.Name, p.Name);
+                        foreach (Option opt in picklistAttrMd.Options)
+                        {
+                            PicklistType option = new PicklistType();
+                            option.Name         = opt.Description;
+                            option.Value        = opt.OptionValue.ToString();
+
+                            picklist.Options.Add(option);
+                        }
+
+                        gba                                         = new GenericBusinessAttribute(p.Name, picklist);
+                        break;
+                    case "CustomerProperty":
+                        LookupType customer                         = new LookupType();
+                        customer.Value                              = ((CustomerProperty)p).Value.Value.ToString();
+                        customer.Name                               = ((CustomerProperty)p).Value.name;
+
+                        gba                                         = new GenericBusinessAttribute(p.Name, customer);
+                        break;
+                    case "StatusProperty":
+                        PicklistType reason                         = new PicklistType();
+                        reason.Name                                 = ((StatusProperty)p).Value.name;
+                        int v                                       = ((StatusProperty)p).Value.Value;
+                        reason.Value                                = v.ToString();
+                        
+                        gba                                         = new GenericBusinessAttribute(p.Name, reason);
+                        break;
+                    case "LookupProperty":
+                        LookupType lType                            = new LookupType();
+                        lType.Value                                 = ((LookupProperty)p).Value.Value.ToString();
+                        lType.Name                                  = ((LookupProperty)p).Value.name;
+
+                        gba                                         = new GenericBusinessAttribute(p.Name, lType);
+                        break;
+                    default:
+                        throw new Exception("Unsupported type:" + t.Name);
+                }
+
+                attrColl.Add(gba);
+            }
+
+            // The output keeps exactly the query's column order, one attribute per requested
+            // column; a column the server did not return (the service omits null values) becomes a
+            // String attribute with a null value, so callers can index by position.
+            GenericBusinessAttributeCollection result               = new GenericBusinessAttributeCollection();
+            // _columnsToRetrieve is only set by ConvertQueryXmlToQE, so this conversion depends on
+            // a prior RetrieveAllEntities call; when called from RetrieveEntityDetails or
+            // RetrieveRelatedEntityDetails the result is shaped by the column list of the last
+            // query, not by the columns requested there.
+            for (int i=0; i<this._columnsToRetrieve.Count; i++)
+            {
+                if (attrColl.Contains(this._columnsToRetrieve[i].ToString()))
+                {
+                    result.Add(attrColl.GetAttribute(this._columnsToRetrieve[i].ToString()));
+                }
+                else
+                {
+                    result.Add(new GenericBusinessAttribute(this._columnsToRetrieve[i].ToString(),BusinessAttributeDataType.String,null));
+                }
+            }
+
+            genericBe = new GenericBusinessEntity(entityId,result);
+            return genericBe;
+        }
+
+        enum ConditionType
+        {
+            None = 0,
+            Single = 1,
+            Multi = 2
+        }
+
+        private QueryExpression ConvertQueryXmlToQE(string queryXml)
+        {
+            QueryExpression qe                              = new QueryExpression();
+
+            ColumnSet cols                                  = new ColumnSet();
+            ArrayList rgOrderBy                             = new ArrayList();
+            ArrayList rgColumnSet                           = new ArrayList();
+            ArrayList rgFilter                              = new ArrayList();
+            ArrayList rgLinks                               = new ArrayList();
+
+            XmlTextReader reader                            = new XmlTextReader(new StringReader(queryXml));
+            // Resolving no external entities or DTDs keeps query parsing from fetching outside
+            // resources.
+            reader.XmlResolver                              = null;
+            
+            while (reader.Read())
+            {
+                switch (reader.Name)
+                {
+                    case "entity":
+                        // Both the start and end tags of entity reach this case; only the start
+                        // tag carries the name, so the end tag is ignored here.
+                        if (reader.IsStartElement())
+                        {
+                            reader.MoveToAttribute("name");
+                            qe.EntityName = reader.Value;
+                            reader.MoveToElement();
+                        }
+                        break;
+                    case "attribute":
+                        reader.MoveToAttribute("name");
+                        rgColumnSet.Add(reader.Value);
+                        reader.MoveToElement();
+                        break;
+                    case "order":
+                        OrderExpression order       = new OrderExpression();
+
+                        reader.MoveToAttribute("attribute");
+                        order.AttributeName         = reader.Value;
+                        reader.MoveToElement();
+
+                        reader.MoveToAttribute("descending");
+                        // Only the exact lowercase string "true" gives descending order; a missing
+                        // attribute or "True" or "1" gives ascending.
+                        order.OrderType             = (reader.Value == "true") ? OrderType.Descending : OrderType.Ascending;
+                        rgOrderBy.Add(order);
+                        reader.MoveToElement();
+                        break;
+                    case "filter":
+                        // ReadOuterXml consumes the whole filter subtree and leaves the reader on
+                        // the following node, so nested filter and condition elements never reach
+                        // this switch and are handled recursively by EvaluateFilter instead.
+                        FilterExpression expr       = this.EvaluateFilter(reader.ReadOuterXml());
+
+                        rgFilter.Add(expr);
+                        reader.MoveToElement();
+                        break;
+                    case "linked-entity":
+                        // The link is built from the entity name read so far, so the entity
+                        // element must come before any linked-entity in the query XML; otherwise
+                        // LinkFromEntityName is null.
+                        LinkEntity linked           = this.EvaluateLinkedEntity(qe.EntityName, reader.ReadOuterXml());
+
+                        rgLinks.Add(linked);
+                        reader.MoveToElement();
+                        break;
+                    // Whitespace, XML declaration and text nodes have an empty Name and are
+                    // skipped; any other element name not listed above aborts the whole query.
+                    case "":
+                        reader.MoveToElement();
+                        break;
+                    default:
+                        throw new Exception("Query Xml is malformed");
+                }
+            }
+
+            cols.Attributes                                 = (string[])rgColumnSet.ToArray(typeof(System.String));
+            // Stored on the instance so ConvertResultSetToGenericBusinessEntity can shape every
+            // row to this column list; this makes the connector stateful between a query and its
+            // conversion.
+            this._columnsToRetrieve                         = rgColumnSet;
+
+            qe.Orders                                       = (OrderExpression[])rgOrderBy.ToArray(typeof(OrderExpression));
+
+            // The top-level criteria has no conditions of its own and uses the default operator,
+            // so top-level filter elements are combined by that default rather than by their own
+            // type attribute.
+            qe.Criteria                                     = new FilterExpression();
+            qe.Criteria.Filters                             = (FilterExpression[])rgFilter.ToArray(typeof(FilterExpression));
+
+            qe.ColumnSet                                    = cols;
+            qe.LinkEntities                                 = (LinkEntity[])rgLinks.ToArray(typeof(LinkEntity));
+
+            return qe;
+        }
+
+        private FilterExpression EvaluateFilter(string filterXml)
+        {
+            FilterExpression expression                             = new FilterExpression();
+            ArrayList rgConditions                                  = new ArrayList();
+            ArrayList rgFilters                                     = new ArrayList();
+            XmlDocument exprDoc                                     = new XmlDocument();
+            ConditionType type                                      = ConditionType.None;
+
+            exprDoc.XmlResolver                                     = null;
+            exprDoc.LoadXml(filterXml);
+
+            // SelectSingleNode returns null when the type attribute is missing, so every filter
+            // must state its type; any value other than "or" means And.
+            expression.FilterOperator                               = (exprDoc.SelectSingleNode("/filter/@type").Value == "or") ? LogicalOperator.Or : LogicalOperator.And;
+           
+            // Child filters are evaluated recursively before the conditions; for example filter
+            // type="or" holding two nested filters yields one Or expression with two
+            // sub-expressions.
+            foreach (XmlNode n in exprDoc.SelectNodes("/filter/filter"))
+            {
+                rgFilters.Add(this.EvaluateFilter(n.OuterXml));
+            }
+
+            if (rgFilters.Count > 0)
+                expression.Filters                                  = (FilterExpression[])rgFilters.ToArray(typeof(FilterExpression));
+
+            foreach (XmlNode cn in exprDoc.SelectNodes("/filter/condition"))
+            {
+                ConditionExpression condition                       = new ConditionExpression();
+                condition.AttributeName                             = cn.SelectSingleNode("@attribute").Value;
+
+                switch (cn.SelectSingleNode("@operator").Value)
+                {
+                    case "eq":
+                        condition.Operator                          = ConditionOperator.Equal;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "like":
+                        condition.Operator                          = ConditionOperator.Like;
+                        type                                        = ConditionType.Single;
+                        break;                    
+                    case "gt":
+                        condition.Operator                          = ConditionOperator.GreaterThan;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "ge":
+                        condition.Operator                          = ConditionOperator.GreaterEqual;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "lt":
+                        condition.Operator                          = ConditionOperator.LessThan;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "le":
+                        condition.Operator                          = ConditionOperator.LessEqual;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "last-x-days":
+                        condition.Operator                          = ConditionOperator.LastXDays;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "on":
+                        condition.Operator                          = ConditionOperator.On;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "on-or-after":
+                        condition.Operator                          = ConditionOperator.OnOrAfter;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "on-or-before":
+                        condition.Operator                          = ConditionOperator.OnOrBefore;
+                        type                                        = ConditionType.Single;
+                        break;
+                    case "null":
+                        condition.Operator                          = ConditionOperator.Null;
+                        // These operators take no operand, so any value attribute on the condition
+                        // is ignored.
+                        type                                        = ConditionType.None;
+                        break;
+                    case "not-null":
+                        condition.Operator                          = ConditionOperator.NotNull;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "this-month":
+                        condition.Operator                          = ConditionOperator.ThisMonth;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "last-month":
+                        condition.Operator                          = ConditionOperator.LastMonth;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "next-month":
+                        condition.Operator                          = ConditionOperator.NextMonth;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "this-year":
+                        condition.Operator                          = ConditionOperator.ThisYear;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "last-year":
+                        condition.Operator                          = ConditionOperator.LastYear;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "next-year":
+                        condition.Operator                          = ConditionOperator.NextYear;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "eq-userid":
+                        condition.Operator                          = ConditionOperator.EqualUserId;
+                        type                                        = ConditionType.None;
+                        break;
+                    case "in":
+                        condition.Operator                          = ConditionOperator.In;
+                        type                                        = ConditionType.Multi;
+                        break;
+                    case "not-in":
+                        condition.Operator                          = ConditionOperator.NotIn;
+                        type                                        = ConditionType.Multi;
+                        break;
+                    default:
+                        throw new Exception("Condition in expression not supported");
+                }
+
+                // Multi operators (in, not-in) fall through both branches and get no values from
+                // the XML, so condition.Values stays unset for them.
+                if (type == ConditionType.Single)
+                {
+                    // Values are passed as strings exactly as written in the XML; the service
+                    // converts them against the attribute type, so a date or number must be in a
+                    // form it accepts.
+                    object value                                    = cn.SelectSingleNode("@value").Value;
+                    condition.Values                                = new object[1]{value};
+                }
+                else if (type == ConditionType.None)
+                {
+                    condition.Values                                = null;
+                }
+
+                rgConditions.Add(condition);
+            }
+
+            expression.Conditions                                   = (ConditionExpression[])rgConditions.ToArray(typeof(ConditionExpression));
+
+            return expression;
+        }
+
+        private LinkEntity EvaluateLinkedEntity(string entityName, string linkXml)
+        {
+            XmlDocument exprDoc                                     = new XmlDocument();
+            ArrayList rgLinks                                       = new ArrayList();
+            ArrayList rgCriteria                                    = new ArrayList();
+
+            exprDoc.XmlResolver                                     = null;
+            exprDoc.LoadXml(linkXml);
+
+            LinkEntity linked                                       = new LinkEntity();
+            linked.LinkToEntityName                                 = exprDoc.SelectSingleNode("/linked-entity/@name").Value;
+            linked.LinkFromAttributeName                            = exprDoc.SelectSingleNode("/linked-entity/@from").Value;
+            linked.LinkToAttributeName                              = exprDoc.SelectSingleNode("/linked-entity/@to").Value;
+            // The link starts from the parent entity name; nested links below start from this
+            // link's target entity, so paths chain outward.
+            linked.LinkFromEntityName                               = entityName;
+
+
+            foreach (XmlNode n in exprDoc.SelectNodes("/linked-entity/linked-entity"))
+            {
+                LinkEntity child                                    = this.EvaluateLinkedEntity(linked.LinkToEntityName, n.OuterXml);
+
+                rgLinks.Add(child);
+            }
+            linked.LinkEntities                                     = (LinkEntity[])rgLinks.ToArray(typeof(LinkEntity));
+
+            foreach (XmlNode cn in exprDoc.SelectNodes("/linked-entity/filter"))
+            {
+                FilterExpression filter                             = this.EvaluateFilter(cn.OuterXml);
+
+                rgCriteria.Add(filter);
+            }
+
+            // Several filter elements under one linked-entity are always combined with And,
+            // whatever their own type.
+            linked.LinkCriteria                                     = new FilterExpression();
+            linked.LinkCriteria.FilterOperator                      = LogicalOperator.And;
+            linked.LinkCriteria.Filters                             = (FilterExpression[])rgCriteria.ToArray(typeof(FilterExpression));
+
+            return linked;
+        }
+
+        #endregion
+    }
+}
