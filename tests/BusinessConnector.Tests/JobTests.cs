@@ -1,0 +1,179 @@
+using System;
+using BusinessConnector;
+using Xunit;
+
+/// <summary>One test a job, through GenericBusinessConnector against the stand-in CRM server.</summary>
+public class JobTests
+{
+	readonly string _tag = Guid.NewGuid().ToString("N");
+
+	string Account(GenericBusinessConnector connector, string name, int employees = 0)
+	{
+		return Server.Create(connector, "account", new GenericBusinessAttribute("name", name),
+			new GenericBusinessAttribute("accountnumber", _tag), new GenericBusinessAttribute("numberofemployees", employees));
+	}
+
+	string Tagged(string attributes, string filters = "")
+	{
+		return "<entity name='account'>" + attributes + "\n<filter type='and'><condition attribute='accountnumber' operator='eq' value='" + _tag + "'/>"
+			+ filters + "</filter>\n</entity>";
+	}
+
+	[Fact]
+	public void ConnectsWithAndWithoutTheScheme()
+	{
+		foreach (string url in new[] { Server.Address, "http://" + Server.Address })
+		{
+			GenericBusinessConnector connector = new GenericBusinessConnector();
+			connector.Initialize(url);
+			Assert.Equal(4, connector.RetrievePicklistOptions("account", "industrycode").Count);
+		}
+	}
+
+	[Fact]
+	public void QueryAppliesNestedFiltersAndOrder()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		Account(connector, "Alpha");
+		Account(connector, "Beta", 500);
+		Account(connector, "Gamma", 5);
+
+		string query = Tagged("<attribute name='name'/><order attribute='name' descending='true'/>",
+			"<filter type='or'><condition attribute='name' operator='eq' value='alpha'/><condition attribute='numberofemployees' operator='gt' value='100'/></filter>");
+
+		Assert.Equal(new[] { "Beta", "Alpha" }, Server.Column(connector.RetrieveAllEntities("account", query), "name"));
+	}
+
+	[Fact]
+	public void QueryKeepsRowsWhoseLinkedRecordMatches()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		foreach (string name in new[] { "Alpha", "Beta" })
+			Server.Create(connector, "contact", new GenericBusinessAttribute("firstname", name), new GenericBusinessAttribute("lastname", _tag),
+				new GenericBusinessAttribute("parentcustomerid", new LookupType { Value = Account(connector, name + " Ltd") }));
+
+		string query = "<entity name='contact'><attribute name='firstname'/>\n<filter type='and'><condition attribute='lastname' operator='eq' value='" + _tag + "'/></filter>\n"
+			+ "<linked-entity name='account' from='parentcustomerid' to='accountid'><filter type='and'><condition attribute='name' operator='like' value='A%'/></filter></linked-entity></entity>";
+
+		Assert.Equal(new[] { "Alpha" }, Server.Column(connector.RetrieveAllEntities("contact", query), "firstname"));
+	}
+
+	[Fact]
+	public void QueryReturnsDistinctRowsOrOnePage()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		Account(connector, "Same");
+		Account(connector, "Same");
+		Account(connector, "Zulu");
+		string query = Tagged("<attribute name='name'/><order attribute='name'/>");
+
+		Assert.Equal(new[] { "Same", "Zulu" }, Server.Column(connector.RetrieveAllEntities("account", query, true), "name"));
+		Assert.Equal(new[] { "Same", "Same" }, Server.Column(connector.RetrieveAllEntities("account", query, 2), "name"));
+	}
+
+	[Fact]
+	public void QueryXmlWithAnUnknownElementOrOperatorIsRefused()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+
+		Assert.Equal("Query Xml is malformed", Assert.Throws<Exception>(() => connector.RetrieveAllEntities("account", Tagged("<column name='name'/>"))).Message);
+		Assert.Equal("Condition in expression not supported", Assert.Throws<Exception>(() => connector.RetrieveAllEntities("account",
+			Tagged("", "<condition attribute='name' operator='between' value='A'/>"))).Message);
+	}
+
+	[Fact]
+	public void PicklistOptionsOfPicklistStateAndStatus()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		Func<string, string> options = attribute =>
+		{
+			string text = "";
+			foreach (PicklistType option in connector.RetrievePicklistOptions("account", attribute))
+				text += option.Value + "=" + option.Name + " ";
+			return text;
+		};
+
+		Assert.Equal("1=Accounting 2=Agriculture 3=Consulting 4=Manufacturing ", options("industrycode"));
+		Assert.Equal("0=Active 1=Inactive ", options("statecode"));
+		Assert.Equal("1=Active 2=Inactive ", options("statuscode"));
+		Assert.Null(connector.RetrievePicklistOptions("account", "name"));
+	}
+
+	[Fact]
+	public void CreateSendsEachKindOfValue()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string contactId = Server.Create(connector, "contact", new GenericBusinessAttribute("lastname", _tag));
+		string id = Server.Create(connector, "account", new GenericBusinessAttribute("name", "Created"), new GenericBusinessAttribute("accountnumber", _tag),
+			new GenericBusinessAttribute("numberofemployees", 250), new GenericBusinessAttribute("address1_latitude", 1.5),
+			new GenericBusinessAttribute("lastusedincampaign", new DateTime(2026, 1, 2, 3, 4, 5)),
+			new GenericBusinessAttribute("industrycode", new PicklistType { Name = "Consulting", Value = "3" }),
+			new GenericBusinessAttribute("primarycontactid", new LookupType { Value = contactId }));
+
+		GenericBusinessEntity found = connector.RetrieveAllEntities("account", Tagged("<attribute name='accountid'/><attribute name='name'/>"
+			+ "<attribute name='numberofemployees'/><attribute name='address1_latitude'/><attribute name='lastusedincampaign'/>"
+			+ "<attribute name='industrycode'/><attribute name='primarycontactid'/><attribute name='ownerid'/>"))[0];
+
+		Assert.Equal(id, found.Id);
+		Assert.Equal("Created", found.collection.GetAttribute("name").Value);
+		Assert.Equal(250, found.collection.GetAttribute("numberofemployees").Value);
+		Assert.Equal(1.5, found.collection.GetAttribute("address1_latitude").Value);
+		Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), found.collection.GetAttribute("lastusedincampaign").Value);
+		Assert.Equal("Consulting", ((PicklistType)found.collection.GetAttribute("industrycode").Value).Name);
+		Assert.Equal(contactId, ((LookupType)found.collection.GetAttribute("primarycontactid").Value).Value);
+		Assert.NotNull(((LookupType)found.collection.GetAttribute("ownerid").Value).Value);
+	}
+
+	[Fact]
+	public void CreateWithALookupOnAnAttributeThatIsNoLookupSendsNothing()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+
+		Exception refused = Assert.Throws<Exception>(() => Server.Create(connector, "account", new GenericBusinessAttribute("accountnumber", _tag),
+			new GenericBusinessAttribute("name", new LookupType { Value = Guid.NewGuid().ToString() })));
+
+		Assert.Equal("Attribute name of Entity account not a lookup field", refused.Message);
+		Assert.Empty(connector.RetrieveAllEntities("account", Tagged("<attribute name='name'/>")));
+	}
+
+	[Fact]
+	public void UpdateChangesTheRecordNamedByItsId()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string id = Account(connector, "Before", 1);
+		GenericBusinessAttributeCollection changes = new GenericBusinessAttributeCollection();
+		changes.Add(new GenericBusinessAttribute("name", "After"));
+		changes.Add(new GenericBusinessAttribute("industrycode", new PicklistType { Name = "Accounting", Value = "1" }));
+
+		connector.UpdateEntity(new GenericBusinessEntity(id, changes), "account");
+
+		GenericBusinessEntity found = connector.RetrieveAllEntities("account", Tagged("<attribute name='name'/><attribute name='numberofemployees'/><attribute name='industrycode'/>"))[0];
+		Assert.Equal("After", found.collection.GetAttribute("name").Value);
+		Assert.Equal(1, found.collection.GetAttribute("numberofemployees").Value);
+		Assert.Equal("Accounting", ((PicklistType)found.collection.GetAttribute("industrycode").Value).Name);
+	}
+
+	[Fact]
+	public void CreateNoteAddsANoteToTheRecord()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string accountId = Account(connector, "Noted");
+
+		object noteId = connector.CallMethod(null, "CreateNote", new Annotation { EntityName = "account", EntityId = accountId, Subject = "Call", NoteText = "Called them" });
+
+		string query = "<entity name='annotation'><attribute name='annotationid'/><attribute name='subject'/><attribute name='notetext'/>\n"
+			+ "<filter type='and'><condition attribute='objectid' operator='eq' value='" + accountId + "'/></filter>\n</entity>";
+		GenericBusinessEntity note = connector.RetrieveAllEntities("annotation", query)[0];
+		Assert.Equal(noteId.ToString(), note.Id);
+		Assert.Equal("Call", note.collection.GetAttribute("subject").Value);
+		Assert.Equal("Called them", note.collection.GetAttribute("notetext").Value);
+		Assert.Null(connector.CallMethod(null, "sendmail", null));
+	}
+
+	[Fact]
+	public void DisposeClosesAConnectorWithOrWithoutAConnection()
+	{
+		new GenericBusinessConnector().Dispose();
+		Server.Connect().Dispose();
+	}
+}
