@@ -105,6 +105,7 @@ namespace BusinessConnector
         {
             ColumnSet cols                              = new ColumnSet();
             cols.Attributes                             = (string[])columnDetails.ToArray(typeof(System.String));
+            this._columnsToRetrieve                     = columnDetails;
 
             ConditionExpression condition               = new ConditionExpression();
             // The condition is applied inside the link on the parent entity, so it filters by the
@@ -142,6 +143,7 @@ namespace BusinessConnector
         {
             ColumnSet columns                           = new ColumnSet();
             columns.Attributes                          = new String[columnDetails.Count];
+            this._columnsToRetrieve                     = columnDetails;
 
             for (int i = 0;i < columnDetails.Count; i++)
             {
@@ -562,10 +564,8 @@ namespace BusinessConnector
             // column; a column the server did not return (the service omits null values) becomes a
             // String attribute with a null value, so callers can index by position.
             GenericBusinessAttributeCollection result               = new GenericBusinessAttributeCollection();
-            // _columnsToRetrieve is only set by ConvertQueryXmlToQE, so this conversion depends on
-            // a prior RetrieveAllEntities call; when called from RetrieveEntityDetails or
-            // RetrieveRelatedEntityDetails the result is shaped by the column list of the last
-            // query, not by the columns requested there.
+            // _columnsToRetrieve is set by ConvertQueryXmlToQE, RetrieveEntityDetails and
+            // RetrieveRelatedEntityDetails, so each result is shaped by the columns of its own call.
             for (int i=0; i<this._columnsToRetrieve.Count; i++)
             {
                 if (attrColl.Contains(this._columnsToRetrieve[i].ToString()))
@@ -604,8 +604,10 @@ namespace BusinessConnector
             // resources.
             reader.XmlResolver                              = null;
             
-            while (reader.Read())
+            bool onNextNode                                 = false;
+            while (onNextNode || reader.Read())
             {
+                onNextNode                                  = false;
                 switch (reader.Name)
                 {
                     case "entity":
@@ -640,11 +642,13 @@ namespace BusinessConnector
                     case "filter":
                         // ReadOuterXml consumes the whole filter subtree and leaves the reader on
                         // the following node, so nested filter and condition elements never reach
-                        // this switch and are handled recursively by EvaluateFilter instead.
+                        // this switch and are handled recursively by EvaluateFilter instead; the
+                        // loop reads that following node without stepping past it.
                         FilterExpression expr       = this.EvaluateFilter(reader.ReadOuterXml());
 
                         rgFilter.Add(expr);
                         reader.MoveToElement();
+                        onNextNode                  = true;
                         break;
                     case "linked-entity":
                         // The link is built from the entity name read so far, so the entity
@@ -654,9 +658,12 @@ namespace BusinessConnector
 
                         rgLinks.Add(linked);
                         reader.MoveToElement();
+                        onNextNode                  = true;
                         break;
-                    // Whitespace, XML declaration and text nodes have an empty Name and are
-                    // skipped; any other element name not listed above aborts the whole query.
+                    // Whitespace and text nodes have an empty Name and the XML declaration is named
+                    // xml; they are skipped. Any other element name not listed above aborts the
+                    // whole query.
+                    case "xml":
                     case "":
                         reader.MoveToElement();
                         break;
@@ -808,8 +815,8 @@ namespace BusinessConnector
                         throw new Exception("Condition in expression not supported");
                 }
 
-                // Multi operators (in, not-in) fall through both branches and get no values from
-                // the XML, so condition.Values stays unset for them.
+                // Multi operators (in, not-in) take their values from the condition's value child
+                // elements.
                 if (type == ConditionType.Single)
                 {
                     // Values are passed as strings exactly as written in the XML; the service
@@ -821,6 +828,13 @@ namespace BusinessConnector
                 else if (type == ConditionType.None)
                 {
                     condition.Values                                = null;
+                }
+                else
+                {
+                    ArrayList values                                = new ArrayList();
+                    foreach (XmlNode vn in cn.SelectNodes("value"))
+                        values.Add(vn.InnerText);
+                    condition.Values                                = values.ToArray();
                 }
 
                 rgConditions.Add(condition);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using BusinessConnector;
 using Xunit;
 
@@ -72,6 +73,34 @@ public class JobTests
 	}
 
 	[Fact]
+	public void QueryWithInTakesTheConditionsValues()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		Account(connector, "One", 1);
+		Account(connector, "Two", 2);
+		Account(connector, "Three", 3);
+
+		string query = Tagged("<attribute name='name'/><order attribute='numberofemployees'/>",
+			"<condition attribute='numberofemployees' operator='in'><value>1</value><value>3</value></condition>");
+
+		Assert.Equal(new[] { "One", "Three" }, Server.Column(connector.RetrieveAllEntities("account", query), "name"));
+	}
+
+	[Fact]
+	public void CompactQueryWithAnXmlDeclarationReadsTheElementAfterAFilter()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		Account(connector, "Compact");
+		Account(connector, "Other");
+
+		string query = "<?xml version=\"1.0\"?><entity name='account'><filter type='and'><condition attribute='accountnumber' operator='eq' value='" + _tag
+			+ "'/></filter><filter type='and'/><linked-entity name='systemuser' from='ownerid' to='systemuserid'><filter type='and'>"
+			+ "<condition attribute='fullname' operator='not-null'/></filter></linked-entity><attribute name='name'/><order attribute='name'/></entity>";
+
+		Assert.Equal(new[] { "Compact", "Other" }, Server.Column(connector.RetrieveAllEntities("account", query), "name"));
+	}
+
+	[Fact]
 	public void QueryXmlWithAnUnknownElementOrOperatorIsRefused()
 	{
 		GenericBusinessConnector connector = Server.Connect();
@@ -79,6 +108,33 @@ public class JobTests
 		Assert.Equal("Query Xml is malformed", Assert.Throws<Exception>(() => connector.RetrieveAllEntities("account", Tagged("<column name='name'/>"))).Message);
 		Assert.Equal("Condition in expression not supported", Assert.Throws<Exception>(() => connector.RetrieveAllEntities("account",
 			Tagged("", "<condition attribute='name' operator='between' value='A'/>"))).Message);
+	}
+
+	[Fact]
+	public void ReadsOneRecordByItsColumnsOnANewConnector()
+	{
+		string id = Account(Server.Connect(), "Read", 7);
+		GenericBusinessConnector connector = Server.Connect();
+
+		GenericBusinessEntity found = connector.RetrieveEntityDetails("account", id, new ArrayList { "numberofemployees", "name", "industrycode" });
+
+		Assert.Equal(new[] { "numberofemployees", "name", "industrycode" }, new[] { found.collection[0].Attribute, found.collection[1].Attribute, found.collection[2].Attribute });
+		Assert.Equal(7, found.collection[0].Value);
+		Assert.Equal("Read", found.collection[1].Value);
+	}
+
+	[Fact]
+	public void ReadsTheRelatedRecordThroughItsParentsId()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string accountId = Account(connector, "Parent");
+		Server.Create(connector, "contact", new GenericBusinessAttribute("lastname", _tag), new GenericBusinessAttribute("parentcustomerid", new LookupType { Value = accountId }));
+		connector.RetrieveAllEntities("account", Tagged("<attribute name='accountnumber'/>"));
+
+		GenericBusinessEntity child = connector.RetrieveRelatedEntityDetails("account", "contact", accountId, "accountid", "parentcustomerid", new ArrayList { "lastname", "parentcustomerid" });
+
+		Assert.Equal(_tag, child.collection.GetAttribute("lastname").Value);
+		Assert.Equal(accountId, ((LookupType)child.collection.GetAttribute("parentcustomerid").Value).Value);
 	}
 
 	[Fact]
