@@ -4,6 +4,7 @@ using System.Net;
 using System.Xml;
 using System.Collections;
 using System.Globalization;
+using System.Web.Services.Protocols;
 using BusinessConnector.Interface;
 
 namespace BusinessConnector
@@ -98,7 +99,21 @@ namespace BusinessConnector
 
         public ArrayList RetrieveRelatedEntityList(string entityName)
         {
-            return null;
+            ArrayList result                    = new ArrayList();
+            EntityMetadata emd                  = this._metadataService.RetrieveEntityMetadata(entityName, EntityFlags.IncludeRelationships);
+
+            // The entities that this one references and those that reference it, each listed once.
+            foreach (RelationshipMetadata rel in emd.ReferencesFrom)
+            {
+                if (!result.Contains(rel.ReferencedEntity))
+                    result.Add(rel.ReferencedEntity);
+            }
+            foreach (RelationshipMetadata rel in emd.ReferencesTo)
+            {
+                if (!result.Contains(rel.ReferencingEntity))
+                    result.Add(rel.ReferencingEntity);
+            }
+            return result;
         }
 
         public GenericBusinessEntity RetrieveRelatedEntityDetails(string parentEntityName, string childEntityName, string parentEntityId, string parentAttribute, string childAttribute, ArrayList columnDetails)
@@ -351,12 +366,44 @@ namespace BusinessConnector
 
         public void DeleteEntity(string entityId)
         {
-            throw new Exception("Method is unimplemented");
+            // Only the id is given, so each entity type loaded in Initialize is tried until the
+            // server deletes a record of it; its SoapException means that type holds no such record.
+            foreach (string entityName in this._metadata.Keys)
+            {
+                TargetDeleteDynamic target              = new TargetDeleteDynamic();
+                target.EntityName                       = entityName;
+                target.EntityId                         = new Guid(entityId);
+
+                DeleteRequest delete                    = new DeleteRequest();
+                delete.Target                           = target;
+
+                try
+                {
+                    this._crmService.Execute(delete);
+                    return;
+                }
+                catch (SoapException)
+                {
+                }
+            }
+            throw new Exception(String.Format("No entity with Id {0} could be deleted", entityId));
         }
 
         public void AttachDocument(string entityName, string entityId, string documentPath)
         {
-            throw new Exception("Method is unimplemented");
+            UploadFromBase64DataAnnotationRequest upload    = new UploadFromBase64DataAnnotationRequest();
+            upload.Base64Data                               = Convert.ToBase64String(File.ReadAllBytes(documentPath));
+            upload.FileName                                 = Path.GetFileName(documentPath);
+            upload.MimeType                                 = "application/octet-stream";
+
+            // The document is attached to the record as a note named after the file.
+            Annotation anno                                 = new Annotation();
+            anno.EntityName                                 = entityName;
+            anno.EntityId                                   = entityId;
+            anno.Subject                                    = upload.FileName;
+            upload.AnnotationId                             = (Guid)this.CallMethod(null, "createnote", anno);
+
+            this._crmService.Execute(upload);
         }
 
         public void Dispose()

@@ -30,14 +30,16 @@ namespace BusinessConnector.Interface
 
 	[XmlType(Namespace = Schemas.WebServices)]
 	[XmlInclude(typeof(WhoAmIRequest)), XmlInclude(typeof(RetrieveMultipleRequest)), XmlInclude(typeof(RetrieveRequest))]
-	[XmlInclude(typeof(CreateRequest)), XmlInclude(typeof(UpdateRequest))]
+	[XmlInclude(typeof(CreateRequest)), XmlInclude(typeof(UpdateRequest)), XmlInclude(typeof(DeleteRequest))]
+	[XmlInclude(typeof(UploadFromBase64DataAnnotationRequest))]
 	public abstract class Request
 	{
 	}
 
 	[XmlType(Namespace = Schemas.WebServices)]
 	[XmlInclude(typeof(WhoAmIResponse)), XmlInclude(typeof(RetrieveMultipleResponse)), XmlInclude(typeof(RetrieveResponse))]
-	[XmlInclude(typeof(CreateResponse)), XmlInclude(typeof(UpdateResponse))]
+	[XmlInclude(typeof(CreateResponse)), XmlInclude(typeof(UpdateResponse)), XmlInclude(typeof(DeleteResponse))]
+	[XmlInclude(typeof(UploadFromBase64DataAnnotationResponse))]
 	public abstract class Response
 	{
 	}
@@ -104,6 +106,31 @@ namespace BusinessConnector.Interface
 	}
 
 	[XmlType(Namespace = Schemas.WebServices)]
+	public class DeleteRequest : Request
+	{
+		public TargetDelete Target;
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
+	public class DeleteResponse : Response
+	{
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
+	public class UploadFromBase64DataAnnotationRequest : Request
+	{
+		public Guid AnnotationId;
+		public string FileName;
+		public string MimeType;
+		public string Base64Data;
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
+	public class UploadFromBase64DataAnnotationResponse : Response
+	{
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
 	[XmlInclude(typeof(TargetRetrieveDynamic))]
 	public abstract class TargetRetrieve
 	{
@@ -144,6 +171,19 @@ namespace BusinessConnector.Interface
 	public class TargetUpdateDynamic : TargetUpdate
 	{
 		public DynamicEntity Entity;
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
+	[XmlInclude(typeof(TargetDeleteDynamic))]
+	public abstract class TargetDelete
+	{
+	}
+
+	[XmlType(Namespace = Schemas.WebServices)]
+	public class TargetDeleteDynamic : TargetDelete
+	{
+		public string EntityName;
+		public Guid EntityId;
 	}
 
 	[XmlType(Namespace = Schemas.WebServices)]

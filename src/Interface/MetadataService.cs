@@ -58,11 +58,13 @@ namespace BusinessConnector.Interface
 		public int ObjectTypeCode;
 		public AttributeMetadata[] Attributes;
 		public RelationshipMetadata[] ReferencesFrom;
+		public RelationshipMetadata[] ReferencesTo;
 	}
 
 	[XmlType(Namespace = Schemas.Metadata)]
 	public class RelationshipMetadata
 	{
+		public string ReferencingEntity;
 		public string ReferencingAttribute;
 		public string ReferencedEntity;
 	}

@@ -64,8 +64,10 @@ namespace CrmServer
 				_options[attribute] = options;
 				entity.Attributes = entity.Attributes.Concat(new[] { attribute }).ToArray();
 				entity.ReferencesFrom = entity.ReferencesFrom.Concat(words.Skip(2).Where(w => !w.Contains("="))
-					.Select(w => new RelationshipMetadata { ReferencingAttribute = attribute.Name, ReferencedEntity = w })).ToArray();
+					.Select(w => new RelationshipMetadata { ReferencingEntity = entity.Name, ReferencingAttribute = attribute.Name, ReferencedEntity = w })).ToArray();
 			}
+			foreach (EntityMetadata referenced in _entities.Values)
+				referenced.ReferencesTo = _entities.Values.SelectMany(e => e.ReferencesFrom).Where(r => r.ReferencedEntity == referenced.Name).ToArray();
 			_userId = Insert(Entity("systemuser"), new Dictionary<string, object> { { "fullname", "CRM Administrator" } });
 		}
 
@@ -163,6 +165,17 @@ namespace CrmServer
 					KeyProperty key = changed.Properties.OfType<KeyProperty>().Single(p => p.Name == entity.PrimaryKey);
 					Set(entity, Record(entity, key.Value.Value), ValuesOf(changed));
 					return new UpdateResponse();
+				case DeleteRequest delete:
+					TargetDeleteDynamic deleted = (TargetDeleteDynamic)delete.Target;
+					entity = Entity(deleted.EntityName);
+					Record(entity, deleted.EntityId);
+					_records[entity.Name].Remove(deleted.EntityId);
+					return new DeleteResponse();
+				case UploadFromBase64DataAnnotationRequest upload:
+					entity = Entity("annotation");
+					Set(entity, Record(entity, upload.AnnotationId), new Dictionary<string, object> { { "filename", upload.FileName }, { "mimetype", upload.MimeType },
+						{ "documentbody", upload.Base64Data }, { "filesize", System.Convert.FromBase64String(upload.Base64Data).Length }, { "isdocument", true } });
+					return new UploadFromBase64DataAnnotationResponse();
 			}
 			throw new Exception("Request not supported: " + Request.GetType().Name);
 		}
@@ -403,7 +416,8 @@ namespace CrmServer
 		public EntityMetadata RetrieveEntityMetadata(string entityName, EntityFlags flags)
 		{
 			EntityMetadata entity = Entity(entityName);
-			return new EntityMetadata { Name = entity.Name, PrimaryKey = entity.PrimaryKey, ObjectTypeCode = entity.ObjectTypeCode, ReferencesFrom = entity.ReferencesFrom };
+			return new EntityMetadata { Name = entity.Name, PrimaryKey = entity.PrimaryKey, ObjectTypeCode = entity.ObjectTypeCode,
+				ReferencesFrom = entity.ReferencesFrom, ReferencesTo = entity.ReferencesTo };
 		}
 
 		public AttributeMetadata RetrieveAttributeMetadata(string entityName, string attributeName)

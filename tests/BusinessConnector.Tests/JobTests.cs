@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.IO;
+using System.Web.Services.Protocols;
 using BusinessConnector;
 using Xunit;
 
@@ -224,6 +226,49 @@ public class JobTests
 		Assert.Equal("Call", note.collection.GetAttribute("subject").Value);
 		Assert.Equal("Called them", note.collection.GetAttribute("notetext").Value);
 		Assert.Null(connector.CallMethod(null, "sendmail", null));
+	}
+
+	[Fact]
+	public void RelatedEntityListNamesEachRelatedEntityOnce()
+	{
+		ArrayList related = Server.Connect().RetrieveRelatedEntityList("contact");
+
+		related.Sort();
+		Assert.Equal(new[] { "account", "annotation", "systemuser" }, related.ToArray());
+	}
+
+	[Fact]
+	public void DeleteRemovesTheRecordOfAnyEntityByItsId()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string id = Server.Create(connector, "contact", new GenericBusinessAttribute("lastname", _tag));
+
+		connector.DeleteEntity(id);
+
+		Assert.Throws<SoapException>(() => connector.RetrieveEntityDetails("contact", id, new ArrayList { "lastname" }));
+		Assert.Throws<Exception>(() => connector.DeleteEntity(id));
+	}
+
+	[Fact]
+	public void AttachedDocumentComesBackFromItsNote()
+	{
+		GenericBusinessConnector connector = Server.Connect();
+		string accountId = Account(connector, "Attached");
+		string path = Path.Combine(Path.GetTempPath(), _tag + ".bin");
+		byte[] bytes = { 0, 1, 2, 250, 255 };
+		File.WriteAllBytes(path, bytes);
+
+		connector.AttachDocument("account", accountId, path);
+
+		string query = "<entity name='annotation'><attribute name='annotationid'/><attribute name='subject'/>\n"
+			+ "<filter type='and'><condition attribute='objectid' operator='eq' value='" + accountId + "'/></filter>\n</entity>";
+		GenericBusinessEntity note = connector.RetrieveAllEntities("annotation", query)[0];
+		Assert.Equal(_tag + ".bin", note.collection.GetAttribute("subject").Value);
+		GenericBusinessEntity document = connector.RetrieveEntityDetails("annotation", note.Id, new ArrayList { "filename", "documentbody", "filesize" });
+		Assert.Equal(_tag + ".bin", document.collection[0].Value);
+		Assert.Equal(bytes, Convert.FromBase64String((string)document.collection[1].Value));
+		Assert.Equal(5, document.collection[2].Value);
+		File.Delete(path);
 	}
 
 	[Fact]
