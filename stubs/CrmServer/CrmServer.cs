@@ -26,6 +26,7 @@ namespace CrmServer
 
 		readonly Dictionary<string, EntityMetadata> _entities = new Dictionary<string, EntityMetadata>();
 		readonly Dictionary<AttributeMetadata, Dictionary<int, string>> _options = new Dictionary<AttributeMetadata, Dictionary<int, string>>();
+		readonly Dictionary<AttributeMetadata, string[]> _referenced = new Dictionary<AttributeMetadata, string[]>();
 		readonly Dictionary<string, Dictionary<Guid, Dictionary<string, object>>> _records = new Dictionary<string, Dictionary<Guid, Dictionary<string, object>>>();
 		readonly Dictionary<string, XmlSerializer> _serializers = new Dictionary<string, XmlSerializer>();
 		readonly HttpListener _listener = new HttpListener();
@@ -62,8 +63,9 @@ namespace CrmServer
 				attribute.Name = words[0];
 				attribute.Type = type;
 				_options[attribute] = options;
+				_referenced[attribute] = words.Skip(2).Where(w => !w.Contains("=")).ToArray();
 				entity.Attributes = entity.Attributes.Concat(new[] { attribute }).ToArray();
-				entity.ReferencesFrom = entity.ReferencesFrom.Concat(words.Skip(2).Where(w => !w.Contains("="))
+				entity.ReferencesFrom = entity.ReferencesFrom.Concat(_referenced[attribute]
 					.Select(w => new RelationshipMetadata { ReferencingEntity = entity.Name, ReferencingAttribute = attribute.Name, ReferencedEntity = w })).ToArray();
 			}
 			foreach (EntityMetadata referenced in _entities.Values)
@@ -229,7 +231,10 @@ namespace CrmServer
 				case AttributeType.Owner:
 				case AttributeType.Customer:
 					string type = (string)sent.GetType().GetField("type")?.GetValue(sent);
-					return new Lookup { type = type == null ? null : Entity(type).Name, Value = new Guid(text) };
+					type = type == null ? null : Entity(type).Name;
+					if (type != null && !_referenced[attribute].Contains(type))
+						throw new Exception(attribute.Name + " can't look up a " + type);
+					return new Lookup { type = type, Value = new Guid(text) };
 				case AttributeType.Integer:
 					return System.Convert.ToInt32(value, Invariant);
 				case AttributeType.Float:
