@@ -342,7 +342,7 @@ namespace CrmServer
 			EntityMetadata linked = Entity(link.LinkToEntityName);
 			object from = Get(record, Attribute(entity, link.LinkFromAttributeName).Name);
 			string to = Attribute(linked, link.LinkToAttributeName).Name;
-			return _records[linked.Name].Values.Any(r => from != null && Compare(from, Get(r, to)) == 0 && Matches(linked, r, link.LinkCriteria)
+			return from != null && _records[linked.Name].Values.Any(r => Compare(from, Get(r, to)) == 0 && Matches(linked, r, link.LinkCriteria)
 				&& (link.LinkEntities ?? new LinkEntity[0]).All(l => Linked(linked, r, l)));
 		}
 
@@ -357,8 +357,9 @@ namespace CrmServer
 			{
 				case ConditionOperator.Null: return value == null;
 				case ConditionOperator.NotNull: return value != null;
-				case ConditionOperator.In: return value != null && condition.Values.Where((v, i) => Compare(value, operand(i)) == 0).Any();
-				case ConditionOperator.NotIn: return value != null && !condition.Values.Where((v, i) => Compare(value, operand(i)) == 0).Any();
+				case ConditionOperator.In:
+				case ConditionOperator.NotIn:
+					return value != null && (condition.Operator == ConditionOperator.In) == condition.Values.Where((v, i) => Compare(value, operand(i)) == 0).Any();
 			}
 			if (value == null)
 				return false;
