@@ -149,8 +149,8 @@ namespace BusinessConnector
 
             RetrieveMultipleResponse response           = (RetrieveMultipleResponse)this._crmService.Execute(request);
 
-            // Takes the first matching child record only; when no row matches, indexing the empty
-            // array throws.
+            // Takes the first matching child record only; when no row matches there is none.
+            if (response.BusinessEntityCollection.BusinessEntities.Length == 0) return null;
             return ConvertResultSetToGenericBusinessEntity(response.BusinessEntityCollection.BusinessEntities[0]);
         }
 
@@ -238,16 +238,11 @@ namespace BusinessConnector
             
             foreach (GenericBusinessAttribute attr in genericBusinessEntity.collection)
             {
-                // Every attribute that is neither lookup nor picklist is sent as a string
-                // property, so numeric, date and boolean values rely on their ToString form; a
-                // null Value throws here.
+                // Every attribute that is neither lookup nor picklist is sent as the property that
+                // its type in the metadata calls for; a null Value throws here.
                 if (attr.Type != BusinessAttributeDataType.Lookup && attr.Type!=BusinessAttributeDataType.Picklist)
                 {
-                    StringProperty nameProperty              = new StringProperty();
-                    nameProperty.Name                        = attr.Attribute;
-                    nameProperty.Value                       = attr.Value.ToString();
-                
-                    rgProperties.Add(nameProperty);
+                    rgProperties.Add(this.ConvertAttributeToProperty(entityName, attr));
                 }
                 else
                 {
@@ -307,11 +302,7 @@ namespace BusinessConnector
             {
                 if (attr.Type != BusinessAttributeDataType.Lookup && attr.Type!=BusinessAttributeDataType.Picklist)
                 {
-                    StringProperty nameProperty              = new StringProperty();
-                    nameProperty.Name                        = attr.Attribute;
-                    nameProperty.Value                       = attr.Value.ToString();
-                
-                    rgProperties.Add(nameProperty);
+                    rgProperties.Add(this.ConvertAttributeToProperty(entityName, attr));
                 }
                 else
                 {
@@ -430,9 +421,8 @@ namespace BusinessConnector
                 optType.Value                               = false;
 
                 Lookup looObj                               = new Lookup();
-                // The lookup type is the entity's numeric object type code as text, while
-                // objecttypecode below takes the entity's name.
-                looObj.type                                 = ((EntityMetadata)this._metadata[anno.EntityName]).ObjectTypeCode.ToString();
+                // The lookup type, like objecttypecode below, takes the entity's name.
+                looObj.type                                 = ((EntityMetadata)this._metadata[anno.EntityName]).Name;
                 looObj.Value                                = new System.Guid(anno.EntityId);
 
                 EntityNameReference refObj                  = new EntityNameReference();
@@ -629,6 +619,59 @@ namespace BusinessConnector
             return genericBe;
         }
 
+        private Property ConvertAttributeToProperty(string entityName, GenericBusinessAttribute attr)
+        {
+            // The service takes a string property for a string attribute only; Convert.ChangeType
+            // throws on a null Value.
+            Property property;
+            switch (this._metadataService.RetrieveAttributeMetadata(entityName, attr.Attribute).Type)
+            {
+                case AttributeType.Integer:
+                    CrmNumberProperty number                = new CrmNumberProperty();
+                    number.Value                            = new CrmNumber();
+                    number.Value.Value                      = (int)Convert.ChangeType(attr.Value, typeof(int), CultureInfo.InvariantCulture);
+                    property                                = number;
+                    break;
+                case AttributeType.Float:
+                    CrmFloatProperty floatProperty          = new CrmFloatProperty();
+                    floatProperty.Value                     = new CrmFloat();
+                    floatProperty.Value.Value               = (double)Convert.ChangeType(attr.Value, typeof(double), CultureInfo.InvariantCulture);
+                    property                                = floatProperty;
+                    break;
+                case AttributeType.Decimal:
+                    CrmDecimalProperty decimalProperty      = new CrmDecimalProperty();
+                    decimalProperty.Value                   = new CrmDecimal();
+                    decimalProperty.Value.Value             = (decimal)Convert.ChangeType(attr.Value, typeof(decimal), CultureInfo.InvariantCulture);
+                    property                                = decimalProperty;
+                    break;
+                case AttributeType.Money:
+                    CrmMoneyProperty money                  = new CrmMoneyProperty();
+                    money.Value                             = new CrmMoney();
+                    money.Value.Value                       = (decimal)Convert.ChangeType(attr.Value, typeof(decimal), CultureInfo.InvariantCulture);
+                    property                                = money;
+                    break;
+                case AttributeType.Boolean:
+                    CrmBooleanProperty boolean              = new CrmBooleanProperty();
+                    boolean.Value                           = new CrmBoolean();
+                    boolean.Value.Value                     = (bool)Convert.ChangeType(attr.Value, typeof(bool), CultureInfo.InvariantCulture);
+                    property                                = boolean;
+                    break;
+                case AttributeType.DateTime:
+                    CrmDateTimeProperty date                = new CrmDateTimeProperty();
+                    date.Value                              = new CrmDateTime();
+                    date.Value.Value                        = ((DateTime)Convert.ChangeType(attr.Value, typeof(DateTime), CultureInfo.InvariantCulture)).ToString("yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture);
+                    property                                = date;
+                    break;
+                default:
+                    StringProperty nameProperty             = new StringProperty();
+                    nameProperty.Value                      = attr.Value.ToString();
+                    property                                = nameProperty;
+                    break;
+            }
+            property.Name                                   = attr.Attribute;
+            return property;
+        }
+
         enum ConditionType
         {
             None = 0,
@@ -750,9 +793,9 @@ namespace BusinessConnector
             exprDoc.XmlResolver                                     = null;
             exprDoc.LoadXml(filterXml);
 
-            // SelectSingleNode returns null when the type attribute is missing, so every filter
-            // must state its type; any value other than "or" means And.
-            expression.FilterOperator                               = (exprDoc.SelectSingleNode("/filter/@type").Value == "or") ? LogicalOperator.Or : LogicalOperator.And;
+            // A missing type attribute, or any value other than "or", means And.
+            XmlNode typeNode                                        = exprDoc.SelectSingleNode("/filter/@type");
+            expression.FilterOperator                               = (typeNode != null && typeNode.Value == "or") ? LogicalOperator.Or : LogicalOperator.And;
            
             // Child filters are evaluated recursively before the conditions; for example filter
             // type="or" holding two nested filters yields one Or expression with two

@@ -46,9 +46,9 @@ namespace BusinessConnector
 		public void Remove(GenericBusinessAttribute genericBusinessAttribute)
 		{
 			List.Remove(genericBusinessAttribute);
-			// Removes the index entry by name even if it pointed to a different attribute with the
-			// same name, so other duplicates become unreachable by name.
-			if(_hashedCollection.ContainsKey(genericBusinessAttribute.Attribute))
+			// Removes the index entry only when it points to this attribute; a later duplicate of
+			// the name is not indexed in its place.
+			if(_hashedCollection[genericBusinessAttribute.Attribute] == genericBusinessAttribute)
 				_hashedCollection.Remove(genericBusinessAttribute.Attribute);
 
 		}

@@ -14,7 +14,7 @@ namespace BusinessConnector
 		/// <summary>
 		/// reference for the CRM connector.
 		/// </summary>
-		static private  IConnector _connector;
+		private  IConnector _connector;
 		/// <summary>
 		/// Never read or set in the code shown.
 		/// </summary>
@@ -29,8 +29,7 @@ namespace BusinessConnector
 		/// </summary>
 		public GenericBusinessConnector()
 		{
-			// _connector is static, so each new instance replaces the connector for every existing
-			// instance.
+			// Each instance has its own connector, so instances don't share a connection.
 			_connector = new CrmConnector(); 
 		}
 		
@@ -39,8 +38,6 @@ namespace BusinessConnector
 		/// </summary>
 		public void Initialize(string url)
 		{
-			// Since the connector is shared, initialization applies to all instances that are
-			// still using it.
 			_connector.Initialize(url);
 		}
 
@@ -150,8 +147,6 @@ namespace BusinessConnector
 		/// </summary>
 		public void Dispose()
 		{
-			// Disposes the shared static connector, which also affects other instances until a new
-			// one is constructed.
 			_connector.Dispose();
 		}
 

@@ -157,7 +157,7 @@ namespace CrmServer
 					EntityMetadata entity = Entity(target.EntityName);
 					return new RetrieveResponse { BusinessEntity = Shape(entity, Record(entity, target.EntityId), retrieve.ColumnSet) };
 				case CreateRequest create when create.Target is TargetCreateDynamic dynamic:
-					return new CreateResponse { id = Insert(Entity(dynamic.Entity.Name), ValuesOf(dynamic.Entity)) };
+					return new CreateResponse { id = Insert(Entity(dynamic.Entity.Name), ValuesOf(Entity(dynamic.Entity.Name), dynamic.Entity)) };
 				case CreateRequest create when create.Target is TargetCreateAnnotation note:
 					return new CreateResponse { id = Insert(Entity("annotation"), typeof(annotation).GetFields()
 						.Where(f => f.GetValue(note.Annotation) != null).ToDictionary(f => f.Name, f => f.GetValue(note.Annotation))) };
@@ -165,7 +165,7 @@ namespace CrmServer
 					DynamicEntity changed = ((TargetUpdateDynamic)update.Target).Entity;
 					entity = Entity(changed.Name);
 					KeyProperty key = changed.Properties.OfType<KeyProperty>().Single(p => p.Name == entity.PrimaryKey);
-					Set(entity, Record(entity, key.Value.Value), ValuesOf(changed));
+					Set(entity, Record(entity, key.Value.Value), ValuesOf(entity, changed));
 					return new UpdateResponse();
 				case DeleteRequest delete:
 					TargetDeleteDynamic deleted = (TargetDeleteDynamic)delete.Target;
@@ -200,8 +200,12 @@ namespace CrmServer
 			return id;
 		}
 
-		static Dictionary<string, object> ValuesOf(DynamicEntity entity)
+		/// <summary>The values that the entity's properties carry; a string property is taken by a string attribute alone.</summary>
+		static Dictionary<string, object> ValuesOf(EntityMetadata metadata, DynamicEntity entity)
 		{
+			foreach (StringProperty text in entity.Properties.OfType<StringProperty>())
+				if (Attribute(metadata, text.Name).Type != AttributeType.String)
+					throw new Exception("The value of " + text.Name + " is not of its type " + Attribute(metadata, text.Name).Type);
 			return entity.Properties.ToDictionary(p => p.Name, p => p.GetType().GetField("Value").GetValue(p));
 		}
 
@@ -231,7 +235,6 @@ namespace CrmServer
 				case AttributeType.Owner:
 				case AttributeType.Customer:
 					string type = (string)sent.GetType().GetField("type")?.GetValue(sent);
-					type = type == null ? null : Entity(type).Name;
 					if (type != null && !_referenced[attribute].Contains(type))
 						throw new Exception(attribute.Name + " can't look up a " + type);
 					return new Lookup { type = type, Value = new Guid(text) };
@@ -431,13 +434,11 @@ namespace CrmServer
 			return Attribute(Entity(entityName), attributeName);
 		}
 
-		/// <summary>The entity by its name, or by its object type code as a lookup's type may give it.</summary>
 		EntityMetadata Entity(string name)
 		{
-			EntityMetadata entity = _entities.Values.FirstOrDefault(e => e.Name == name || e.ObjectTypeCode.ToString(Invariant) == name);
-			if (entity == null)
+			if (!_entities.ContainsKey(name))
 				throw new Exception("Could not find entity: " + name);
-			return entity;
+			return _entities[name];
 		}
 
 		static AttributeMetadata Attribute(EntityMetadata entity, string name)

@@ -45,6 +45,9 @@ public class JobTests
 			"<filter type='or'><condition attribute='name' operator='eq' value='alpha'/><condition attribute='numberofemployees' operator='gt' value='100'/></filter>");
 
 		Assert.Equal(new[] { "Beta", "Alpha" }, Server.Column(connector.RetrieveAllEntities("account", query), "name"));
+		string untyped = Tagged("<attribute name='name'/><order attribute='name' descending='true'/>",
+			"<filter><condition attribute='numberofemployees' operator='lt' value='100'/><condition attribute='name' operator='like' value='%a'/></filter>");
+		Assert.Equal(new[] { "Gamma", "Alpha" }, Server.Column(connector.RetrieveAllEntities("account", untyped), "name"));
 	}
 
 	[Fact]
@@ -137,6 +140,7 @@ public class JobTests
 
 		Assert.Equal(_tag, child.collection.GetAttribute("lastname").Value);
 		Assert.Equal(accountId, ((LookupType)child.collection.GetAttribute("parentcustomerid").Value).Value);
+		Assert.Null(connector.RetrieveRelatedEntityDetails("account", "contact", Account(connector, "Childless"), "accountid", "parentcustomerid", new ArrayList { "lastname" }));
 	}
 
 	[Fact]
@@ -164,13 +168,14 @@ public class JobTests
 		string contactId = Server.Create(connector, "contact", new GenericBusinessAttribute("lastname", _tag));
 		string id = Server.Create(connector, "account", new GenericBusinessAttribute("name", "Created"), new GenericBusinessAttribute("accountnumber", _tag),
 			new GenericBusinessAttribute("numberofemployees", 250), new GenericBusinessAttribute("address1_latitude", 1.5),
-			new GenericBusinessAttribute("lastusedincampaign", new DateTime(2026, 1, 2, 3, 4, 5)),
+			new GenericBusinessAttribute("lastusedincampaign", new DateTime(2026, 1, 2, 3, 4, 5)), new GenericBusinessAttribute("creditlimit", 1250.5),
+			new GenericBusinessAttribute("donotphone", BusinessAttributeDataType.Unknown, true),
 			new GenericBusinessAttribute("industrycode", new PicklistType { Name = "Consulting", Value = "3" }),
 			new GenericBusinessAttribute("primarycontactid", new LookupType { Value = contactId }));
 
 		GenericBusinessEntity found = connector.RetrieveAllEntities("account", Tagged("<attribute name='accountid'/><attribute name='name'/>"
 			+ "<attribute name='numberofemployees'/><attribute name='address1_latitude'/><attribute name='lastusedincampaign'/>"
-			+ "<attribute name='industrycode'/><attribute name='primarycontactid'/><attribute name='ownerid'/>"))[0];
+			+ "<attribute name='industrycode'/><attribute name='primarycontactid'/><attribute name='ownerid'/><attribute name='creditlimit'/><attribute name='donotphone'/>"))[0];
 
 		Assert.Equal(id, found.Id);
 		Assert.Equal("Created", found.collection.GetAttribute("name").Value);
@@ -180,6 +185,8 @@ public class JobTests
 		Assert.Equal("Consulting", ((PicklistType)found.collection.GetAttribute("industrycode").Value).Name);
 		Assert.Equal(contactId, ((LookupType)found.collection.GetAttribute("primarycontactid").Value).Value);
 		Assert.NotNull(((LookupType)found.collection.GetAttribute("ownerid").Value).Value);
+		Assert.Equal(1250.5, found.collection.GetAttribute("creditlimit").Value);
+		Assert.Equal("True", ((PicklistType)found.collection.GetAttribute("donotphone").Value).Value);
 	}
 
 	[Fact]
@@ -202,13 +209,15 @@ public class JobTests
 		GenericBusinessAttributeCollection changes = new GenericBusinessAttributeCollection();
 		changes.Add(new GenericBusinessAttribute("name", "After"));
 		changes.Add(new GenericBusinessAttribute("industrycode", new PicklistType { Name = "Accounting", Value = "1" }));
+		changes.Add(new GenericBusinessAttribute("lastusedincampaign", new DateTime(2026, 3, 4, 5, 6, 7)));
 
 		connector.UpdateEntity(new GenericBusinessEntity(id, changes), "account");
 
-		GenericBusinessEntity found = connector.RetrieveAllEntities("account", Tagged("<attribute name='name'/><attribute name='numberofemployees'/><attribute name='industrycode'/>"))[0];
+		GenericBusinessEntity found = connector.RetrieveAllEntities("account", Tagged("<attribute name='name'/><attribute name='numberofemployees'/><attribute name='industrycode'/><attribute name='lastusedincampaign'/>"))[0];
 		Assert.Equal("After", found.collection.GetAttribute("name").Value);
 		Assert.Equal(1, found.collection.GetAttribute("numberofemployees").Value);
 		Assert.Equal("Accounting", ((PicklistType)found.collection.GetAttribute("industrycode").Value).Name);
+		Assert.Equal(new DateTime(2026, 3, 4, 5, 6, 7), found.collection.GetAttribute("lastusedincampaign").Value);
 	}
 
 	[Fact]
@@ -272,9 +281,12 @@ public class JobTests
 	}
 
 	[Fact]
-	public void DisposeClosesAConnectorWithOrWithoutAConnection()
+	public void EachConnectorKeepsItsOwnConnectionUntilItIsDisposed()
 	{
-		new GenericBusinessConnector().Dispose();
+		GenericBusinessConnector kept = Server.Connect();
 		Server.Connect().Dispose();
+		new GenericBusinessConnector().Dispose();
+
+		Assert.Equal(4, kept.RetrievePicklistOptions("account", "industrycode").Count);
 	}
 }
