@@ -157,7 +157,8 @@ namespace CrmServer
 					EntityMetadata entity = Entity(target.EntityName);
 					return new RetrieveResponse { BusinessEntity = Shape(entity, Record(entity, target.EntityId), retrieve.ColumnSet) };
 				case CreateRequest create when create.Target is TargetCreateDynamic dynamic:
-					return new CreateResponse { id = Insert(Entity(dynamic.Entity.Name), ValuesOf(Entity(dynamic.Entity.Name), dynamic.Entity)) };
+					entity = Entity(dynamic.Entity.Name);
+					return new CreateResponse { id = Insert(entity, ValuesOf(entity, dynamic.Entity)) };
 				case CreateRequest create when create.Target is TargetCreateAnnotation note:
 					return new CreateResponse { id = Insert(Entity("annotation"), typeof(annotation).GetFields()
 						.Where(f => f.GetValue(note.Annotation) != null).ToDictionary(f => f.Name, f => f.GetValue(note.Annotation))) };
