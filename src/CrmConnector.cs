@@ -417,20 +417,20 @@ namespace BusinessConnector
                 TargetCreateAnnotation target               = new TargetCreateAnnotation();
                 Annotation anno                             = (Annotation)parameters;
 
-                CrmBoolean optType                          = new CrmBoolean();
-                optType.Value                               = false;
+                CrmBoolean isDocument                       = new CrmBoolean();
+                isDocument.Value                            = false;
 
-                Lookup looObj                               = new Lookup();
+                Lookup lookupObj                            = new Lookup();
                 // The lookup type, like objecttypecode below, takes the entity's name.
-                looObj.type                                 = ((EntityMetadata)this._metadata[anno.EntityName]).Name;
-                looObj.Value                                = new System.Guid(anno.EntityId);
+                lookupObj.type                              = ((EntityMetadata)this._metadata[anno.EntityName]).Name;
+                lookupObj.Value                             = new Guid(anno.EntityId);
 
                 EntityNameReference refObj                  = new EntityNameReference();
                 refObj.Value                                = ((EntityMetadata)this._metadata[anno.EntityName]).Name;
 
                 target.Annotation                           = new annotation();
-                target.Annotation.objectid                  = looObj;
-                target.Annotation.isdocument                = optType;
+                target.Annotation.objectid                  = lookupObj;
+                target.Annotation.isdocument                = isDocument;
                 target.Annotation.objecttypecode            = refObj;
                 target.Annotation.notetext                  = anno.NoteText;
 
@@ -468,8 +468,6 @@ namespace BusinessConnector
 
         private GenericBusinessEntity ConvertResultSetToGenericBusinessEntity(BusinessEntity be)
         {
-            GenericBusinessEntity genericBe                         = new GenericBusinessEntity();
-
             DynamicEntity de                                        = (DynamicEntity)be;
             GenericBusinessAttributeCollection attrColl             = new GenericBusinessAttributeCollection();
             String entityId                                         = String.Empty; 
@@ -487,15 +485,14 @@ namespace BusinessConnector
                         gba                                         = new GenericBusinessAttribute(p.Name, ((StringProperty)p).Value);
                         break;
                     case "CrmBooleanProperty":
-                        bool val                                    = ((CrmBooleanProperty)p).Value.Value;
-                        PicklistType obj                            = new PicklistType();
-                        obj.Name                                    = ((CrmBooleanProperty)p).Value.name;
-                        obj.Value                                   = Convert.ToString(val);
+                        PicklistType boolean                        = new PicklistType();
+                        boolean.Name                                = ((CrmBooleanProperty)p).Value.name;
+                        boolean.Value                               = Convert.ToString(((CrmBooleanProperty)p).Value.Value);
 
-                        gba                                         = new GenericBusinessAttribute(p.Name, obj);
+                        gba                                         = new GenericBusinessAttribute(p.Name, boolean);
                         break;
                     case "CrmDateTimeProperty":
-                        string datetime    ;
+                        string datetime;
                         DateTime dateResult;
                         // A missing date value becomes an empty string, which DateTime.Parse
                         // rejects.
@@ -517,7 +514,7 @@ namespace BusinessConnector
                         gba                                         = new GenericBusinessAttribute(p.Name, Convert.ToDouble(((CrmDecimalProperty)p).Value.Value));
                         break;
                     case "CrmFloatProperty":
-                        gba                                         = new GenericBusinessAttribute(p.Name, (double)((CrmFloatProperty)p).Value.Value);
+                        gba                                         = new GenericBusinessAttribute(p.Name, ((CrmFloatProperty)p).Value.Value);
                         break;
                     case "CrmMoneyProperty":
                         gba                                         = new GenericBusinessAttribute(p.Name, Convert.ToDouble(((CrmMoneyProperty)p).Value.Value));
@@ -538,20 +535,19 @@ namespace BusinessConnector
                         gba                                         = new GenericBusinessAttribute(p.Name, ((UniqueIdentifierProperty)p).Value.Value);
                         break;
                     case "OwnerProperty":
-                        LookupType ltype                            = new LookupType();
-                        ltype.Value                                 = ((OwnerProperty)p).Value.Value.ToString();
-                        ltype.Name                                  = ((OwnerProperty)p).Value.name;
+                        LookupType owner                            = new LookupType();
+                        owner.Value                                 = ((OwnerProperty)p).Value.Value.ToString();
+                        owner.Name                                  = ((OwnerProperty)p).Value.name;
 
-                        gba                                         = new GenericBusinessAttribute(p.Name, ltype);
+                        gba                                         = new GenericBusinessAttribute(p.Name, owner);
                         break;
                     case "EntityNameReferenceProperty":
                         gba                                         = new GenericBusinessAttribute(p.Name, ((EntityNameReferenceProperty)p).Value.Value);
                         break;
                     case "PicklistProperty":
-                        int val1                                    = ((PicklistProperty)p).Value.Value;
                         PicklistType picklist                       = new PicklistType();
                         picklist.Name                               = ((PicklistProperty)p).Value.name;
-                        picklist.Value                              = val1.ToString();
+                        picklist.Value                              = ((PicklistProperty)p).Value.Value.ToString();
                         picklist.Options                            = new ArrayList();
 
                         // Every picklist value triggers a metadata call to attach the full option
@@ -578,17 +574,16 @@ namespace BusinessConnector
                     case "StatusProperty":
                         PicklistType reason                         = new PicklistType();
                         reason.Name                                 = ((StatusProperty)p).Value.name;
-                        int v                                       = ((StatusProperty)p).Value.Value;
-                        reason.Value                                = v.ToString();
+                        reason.Value                                = ((StatusProperty)p).Value.Value.ToString();
                         
                         gba                                         = new GenericBusinessAttribute(p.Name, reason);
                         break;
                     case "LookupProperty":
-                        LookupType lType                            = new LookupType();
-                        lType.Value                                 = ((LookupProperty)p).Value.Value.ToString();
-                        lType.Name                                  = ((LookupProperty)p).Value.name;
+                        LookupType lookup                           = new LookupType();
+                        lookup.Value                                = ((LookupProperty)p).Value.Value.ToString();
+                        lookup.Name                                 = ((LookupProperty)p).Value.name;
 
-                        gba                                         = new GenericBusinessAttribute(p.Name, lType);
+                        gba                                         = new GenericBusinessAttribute(p.Name, lookup);
                         break;
                     default:
                         throw new Exception("Unsupported type:" + t.Name);
@@ -615,8 +610,7 @@ namespace BusinessConnector
                 }
             }
 
-            genericBe = new GenericBusinessEntity(entityId,result);
-            return genericBe;
+            return new GenericBusinessEntity(entityId,result);
         }
 
         private Property ConvertAttributeToProperty(string entityName, GenericBusinessAttribute attr)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using BusinessConnector;
 
 namespace BusinessConnector
 {
@@ -16,7 +15,7 @@ namespace BusinessConnector
 		/// </summary>
 		private  IConnector _connector;
 		/// <summary>
-		/// Never read or set in the code shown.
+		/// Whether the connection is initialized; not read.
 		/// </summary>
 		private  bool _isInitialized = false;
 		
